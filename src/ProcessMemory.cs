@@ -4,8 +4,8 @@
  * Every typed read reduces to Read, which calls ReadBytesIntoArray, and every write reduces to
  * WriteBytesOutOfArray. Overloads that take a Pointer first turn its offset chain into a single
  * address in GetEffectiveAddress. Open or TryOpen must succeed before any read or write. The
- * handle in procHandle is released by Dispose, by the finalizer, or when a failed read or write
- * finds the process gone. After Dispose, every public member throws ObjectDisposedException.
+ * handle in procHandle is released by Dispose, by the finalizer, by a later Open, or when a failed
+ * read or write finds the process gone. After Dispose, every public member throws ObjectDisposedException.
  */
 using System;
 using System.ComponentModel;
@@ -29,14 +29,14 @@ namespace MemoryUtil
 		/// <param name="lpBaseAddress">Base address to read from.</param>
 		/// <param name="lpBuffer">Buffer to read into, and size to read.</param>
 		[DllImport("kernel32.dll", SetLastError = true)]
-		private static extern bool ReadProcessMemory(int hProcess, UInt32 lpBaseAddress, [Out] byte[] lpBuffer, int dwSize, ref int lpNumberOfBytesRead);
+		private static extern bool ReadProcessMemory(int hProcess, UInt32 lpBaseAddress, [Out] out byte lpBuffer, int dwSize, ref int lpNumberOfBytesRead);
 
 		// Imports the WriteProcessMemory function from Kernel32. Returns false on failure.
 		/// <param name="hProcess">Handle to the process to write to.</param>
 		/// <param name="lpBaseAddress">Base address to write to.</param>
 		/// <param name="lpBuffer">Buffer containing the bytes to write, and number of bytes to write from it.</param>
 		[DllImport("kernel32.dll", SetLastError = true)]
-		private static extern bool WriteProcessMemory(int hProcess, UInt32 lpBaseAddress, [In] byte[] lpBuffer, int dwSize, ref int lpNumberOfBytesWritten);
+		private static extern bool WriteProcessMemory(int hProcess, UInt32 lpBaseAddress, [In] ref byte lpBuffer, int dwSize, ref int lpNumberOfBytesWritten);
 
 		// Imports the CloseHandle function from Kernel32. Returns false on failure.
 		[DllImport("kernel32.dll")]
@@ -133,6 +133,12 @@ namespace MemoryUtil
 			if ((AccessMode & AccessMode.Write) == AccessMode.Write)
 			{
 				openMode |= PROCESS_VM_OPERATION | PROCESS_VM_WRITE;
+			}
+
+			// A handle from an earlier Open is closed before it is replaced.
+			if (IsOpen)
+			{
+				CloseHandle(procHandle.ToInt32());
 			}
 
 			// Open the process, obtaining a handle pointer to it.
@@ -464,7 +470,7 @@ namespace MemoryUtil
 			{
 				int bytesRead = 0;
 
-				if (!ReadProcessMemory(procHandle.ToInt32(), address + (UInt32)totalBytesRead, bytes, bytes.Length - totalBytesRead, ref bytesRead))
+				if (!ReadProcessMemory(procHandle.ToInt32(), address + (UInt32)totalBytesRead, out bytes[totalBytesRead], bytes.Length - totalBytesRead, ref bytesRead))
 				{
 					// The error code is captured before FixupOpenState runs its process lookup, so
 					// the exception reports the code from the failed read rather than anything
@@ -479,7 +485,7 @@ namespace MemoryUtil
 				}
 
 				// bytesRead is the count reported for this call alone; the next call's source
-				// address moves forward by the running total.
+				// address and its place in the array move forward by the running total.
 				totalBytesRead += (int)bytesRead;
 			}
 		}
@@ -495,7 +501,7 @@ namespace MemoryUtil
 			{
 				int bytesWritten = 0;
 
-				if (!WriteProcessMemory(procHandle.ToInt32(), address + (UInt32)totalBytesWritten, bytes, bytes.Length - totalBytesWritten, ref bytesWritten))
+				if (!WriteProcessMemory(procHandle.ToInt32(), address + (UInt32)totalBytesWritten, ref bytes[totalBytesWritten], bytes.Length - totalBytesWritten, ref bytesWritten))
 				{
 					// The code is captured before the cleanup runs, for the same reason as in
 					// ReadBytesIntoArray.
@@ -508,8 +514,8 @@ namespace MemoryUtil
 					throw new Win32Exception(error, "An error occurred while writing to the process's memory.");
 				}
 
-				// The running total advances the target address for the next WriteProcessMemory
-				// call.
+				// The running total advances the target address, and the place in the array that
+				// is written from, for the next WriteProcessMemory call.
 				totalBytesWritten += (int)bytesWritten;
 			}
 		}
