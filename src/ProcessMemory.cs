@@ -486,7 +486,7 @@ namespace MemoryUtil
 
 				// bytesRead is the count reported for this call alone; the next call's source
 				// address and its place in the array move forward by the running total.
-				totalBytesRead += (int)bytesRead;
+				totalBytesRead += bytesRead;
 			}
 		}
 
@@ -516,7 +516,7 @@ namespace MemoryUtil
 
 				// The running total advances the target address, and the place in the array that
 				// is written from, for the next WriteProcessMemory call.
-				totalBytesWritten += (int)bytesWritten;
+				totalBytesWritten += bytesWritten;
 			}
 		}
 
