@@ -534,7 +534,7 @@ namespace MemoryUtil
 				CloseHandle(procHandle.ToInt32());
 				// Zeroing the handle makes IsOpen false, so Dispose will not close it a second
 				// time and Open can be called again.
-				procHandle = new IntPtr(0);
+				procHandle = IntPtr.Zero;
 			}
 		}
 
