@@ -552,7 +552,7 @@ namespace MemoryUtil
 		#region Private Static Methods
 
 		// Attempts to find a process by the specified process name. Returns true if successful, false if otherwise.
-		private bool TryFindProcess(string processName, out Process foundProcess)
+		private static bool TryFindProcess(string processName, out Process foundProcess)
 		{
 			// Process.GetProcessesByName matches the process name without the executable
 			// extension.
